@@ -1,18 +1,17 @@
+extern alias Library;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using System.Web.Script.Serialization;
 using Xunit;
+using Diagnostics=Library::Diagnostics;
 
 public class DetailsTests
 {
     // Reads an object as the log writes it, through JavaScriptSerializer.
-    internal static Dictionary<string,object> Json(object value)
-    {
-        JavaScriptSerializer serializer=new JavaScriptSerializer();
-        return serializer.Deserialize<Dictionary<string,object>>(serializer.Serialize(value));
-    }
+    internal static Dictionary<string,object> Json(object value) { return Parse(new JavaScriptSerializer().Serialize(value)); }
+    internal static Dictionary<string,object> Parse(string line) { return new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line); }
 
     [Fact]
     public void FollowsAtMostFiveInnerExceptions()
