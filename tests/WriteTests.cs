@@ -5,7 +5,7 @@ using System.IO;
 using Xunit;
 using Diagnostics=Library::Diagnostics;
 
-// The tests share Diagnostics.Root, so none runs beside another.
+// The tests share Diagnostics.Root and config.json, so none runs beside another.
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 
 public class WriteTests
@@ -13,7 +13,8 @@ public class WriteTests
     internal static readonly string[] Names={"errors.jsonl","pending.jsonl"};
     internal static string Log(string name) { return Path.Combine(Diagnostics.Root,name); }
 
-    public WriteTests() { if(Directory.Exists(Diagnostics.Root)) Directory.Delete(Diagnostics.Root,true); }
+    internal static void Clean() { if(Directory.Exists(Diagnostics.Root)) Directory.Delete(Diagnostics.Root,true); }
+    public WriteTests() { Clean(); }
 
     [Fact]
     public void RecordsInBothFiles()
