@@ -21,7 +21,7 @@ public class FlushTests : IDisposable
     public void Dispose() { api.Dispose(); }
 
     private static string[] Lines(string prefix, int count) { return Enumerable.Range(0,count).Select(i=>"{\"code\":\""+prefix+i+"\"}").ToArray(); }
-    private static string[] Codes(object[] events) { return events.Select(e=>(string)DetailsTests.Json(e)["code"]).ToArray(); }
+    private static string[] Codes(object[] events) { return events.Select(e=>(string)((Dictionary<string,object>)e)["code"]).ToArray(); }
 
     [Fact]
     public void SendsTwentyAndKeepsTheRestInOrder()
@@ -60,6 +60,6 @@ public class FlushTests : IDisposable
         Diagnostics.Write("upload","E1",error);
         Dictionary<string,object> record=DetailsTests.Parse(File.ReadAllLines(pending)[0]);
         Assert.Equal(401,record["httpStatus"]);
-        Assert.Equal(401,DetailsTests.Json(((ArrayList)((Dictionary<string,object>)record["details"])["exceptions"])[0])["httpStatus"]);
+        Assert.Equal(401,((Dictionary<string,object>)((ArrayList)((Dictionary<string,object>)record["details"])["exceptions"])[0])["httpStatus"]);
     }
 }
